@@ -7,8 +7,8 @@ using UnityEngine;
 namespace FindTomb
 {
     /// <summary>
-    /// Holds the graves for one world at a time, newest first, capped at MaxGraves, and stores them
-    /// in the local player's custom data under a key for each world.
+    /// Holds the graves for one world at a time, newest first, capped at MaxTrackedGraves (1 to
+    /// MaxGraves), and stores them in the local player's custom data under a key for each world.
     /// </summary>
     public static class TombTrackerManager
     {
@@ -18,6 +18,8 @@ namespace FindTomb
         private static readonly List<TombRecord> _records = new List<TombRecord>();
         private static long _loadedWorldUID = long.MinValue;
         private static bool _hasLoadedWorld;
+
+        private static int Cap => Math.Clamp(Plugin.MaxTrackedGraves.Value, 1, MaxGraves);
 
         /// <summary>
         /// Reading this can reload the list when the world has changed, which also raises
@@ -40,9 +42,9 @@ namespace FindTomb
             _records.RemoveAll(r => r.ZdoId == zdoId);
             _records.Insert(0, new TombRecord(zdoId, position, deathTimeTicks));
 
-            // The oldest records sit at the end, so trimming drops those first: a sixth death
-            // removes the fifth-oldest grave.
-            while (_records.Count > MaxGraves)
+            // The oldest records sit at the end, so trimming drops those first: with a cap of 5, a
+            // sixth death removes the oldest grave.
+            while (_records.Count > Cap)
             {
                 _records.RemoveAt(_records.Count - 1);
             }
@@ -159,11 +161,11 @@ namespace FindTomb
                 _records.Add(new TombRecord(zdoId, new Vector3(x, y, z), deathTicks));
             }
 
-            // Stored data may hold more than MaxGraves entries; only the first ones, the newest,
-            // are kept.
-            if (_records.Count > MaxGraves)
+            // Stored data may hold more entries than the cap; only the first ones, the newest, are
+            // kept.
+            if (_records.Count > Cap)
             {
-                _records.RemoveRange(MaxGraves, _records.Count - MaxGraves);
+                _records.RemoveRange(Cap, _records.Count - Cap);
             }
         }
 
