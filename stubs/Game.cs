@@ -263,7 +263,6 @@ public class Minimap : MonoBehaviour
     {
         public PinType m_type;
         public Vector3 m_pos;
-        public string m_name;
         public RectTransform m_uiElement;
         public Image m_iconElement;
     }
@@ -279,7 +278,7 @@ public class Minimap : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked, long ownerID, Splatform.PlatformUserID author)
     {
-        var pin = new PinData { m_type = type, m_pos = pos, m_name = name };
+        var pin = new PinData { m_type = type, m_pos = pos };
         m_pins.Add(pin);
         return pin;
     }
