@@ -365,8 +365,6 @@ namespace UnityEngine
         /// </summary>
         public static void Frame(KeyCode? key = null, params KeyCode[] modifiers)
         {
-            held.Clear();
-            down.Clear();
             if (key is KeyCode k)
             {
                 down.Add(k);
