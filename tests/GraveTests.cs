@@ -5,7 +5,7 @@ using Xunit;
 
 public class GraveTests
 {
-    private static string SaveKey => "FindTomb.W" + Play.World;
+    private static string SaveKey(long world) => "FindTomb.W" + world;
 
     [Fact]
     public void Deaths_AreTrackedNewestFirst_SavedAndLoadedForEachWorld()
@@ -13,7 +13,7 @@ public class GraveTests
         Play.NewWorld();
         Play.Lines("move 10 0", "die", "move 0 20", "die");
         Assert.Equal(new[] { 20f, 0f }, TombTrackerManager.Current.Select(r => r.Position.z));
-        Assert.Equal(2, Player.m_localPlayer.m_customData[SaveKey].Split(';').Length);
+        Assert.Equal(2, Player.m_localPlayer.m_customData[SaveKey(Play.World)].Split(';').Length);
 
         Play.Lines($"world {Play.World + 1000}");
         Assert.Empty(TombTrackerManager.Current);
@@ -48,7 +48,7 @@ public class GraveTests
         {
             Plugin.MaxTrackedGraves.Value = 2;
             Play.NewWorld();
-            Player.m_localPlayer.m_customData["FindTomb.W" + (Play.World + 1)] =
+            Player.m_localPlayer.m_customData[SaveKey(Play.World + 1)] =
                 "7:1,1.5,0,2,10;broken;7:x,1,0,1,1;7:2,3,0,4;7:3,5,0,6,30;7:4,7,0,8,40";
             Play.Lines($"world {++Play.World}");
             Assert.Equal(new[] { new ZDOID(7, 1), new ZDOID(7, 3) }, TombTrackerManager.Current.Select(r => r.ZdoId));
@@ -88,7 +88,7 @@ public class GraveTests
     public void GraveGoneFromTheWorld_LeavesTheListInsteadOfGettingAPin()
     {
         Play.NewWorld();
-        Player.m_localPlayer.m_customData["FindTomb.W" + (Play.World + 1)] = "7:1,10,0,0,10";
+        Player.m_localPlayer.m_customData[SaveKey(Play.World + 1)] = "7:1,10,0,0,10";
         Play.Lines($"world {++Play.World}");
         Assert.Single(TombTrackerManager.Current);
         Play.Lines("wait 12");
