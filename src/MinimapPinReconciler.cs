@@ -38,6 +38,7 @@ namespace FindTomb
         private static readonly Dictionary<ZDOID, float> _unlinkedSince = new Dictionary<ZDOID, float>();
         private static readonly Dictionary<ZDOID, GameObject> _numberLabels = new Dictionary<ZDOID, GameObject>();
         private static bool _subscribed;
+        private static bool _addingFallbackPin;
 
         /// <summary>
         /// Subscribes lazily from whichever entry point runs first; the flag prevents a double
@@ -54,6 +55,9 @@ namespace FindTomb
         public static void TryLinkFromAddPin(Vector3 pos, Minimap.PinData pinData)
         {
             EnsureSubscribed();
+            // A pin that Reconcile adds for one grave is linked there, not to another nearby one.
+            if (_addingFallbackPin)
+                return;
             var graves = TombTrackerManager.Current;
             // Links the new pin to the first unlinked grave within tolerance, then stops, so one
             // pin never serves two graves.
@@ -130,9 +134,11 @@ namespace FindTomb
                     continue;
                 }
 
+                _addingFallbackPin = true;
                 Minimap.PinData pin = Minimap.instance.AddPin(
                     record.Position, Minimap.PinType.Death, "", true, false,
                     0L, default(Splatform.PlatformUserID));
+                _addingFallbackPin = false;
                 _linked[record.ZdoId] = pin;
                 _unlinkedSince.Remove(record.ZdoId);
             }

@@ -96,6 +96,12 @@ namespace FindTomb
                 return;
             }
 
+            // The list is kept in the local player's custom data, so it waits for the player.
+            if (Player.m_localPlayer == null)
+            {
+                return;
+            }
+
             // Clearing comes before Load, so a failed or empty load leaves an empty list, not the
             // previous world's graves.
             _records.Clear();
@@ -108,8 +114,7 @@ namespace FindTomb
         private static void Load(long worldUID)
         {
             Player player = Player.m_localPlayer;
-            // Without a local player nothing loads, yet the world still counts as loaded
-            // afterwards.
+            // Without a local player there is no custom data to load from.
             if (player == null)
             {
                 return;

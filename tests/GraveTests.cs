@@ -17,7 +17,11 @@ public class GraveTests
 
         Play.Lines($"world {Play.World + 1000}");
         Assert.Empty(TombTrackerManager.Current);
-        Play.Lines($"world {Play.World}");
+        // Back in the world before the player has spawned: the list loads once the player is there.
+        Player player = Player.m_localPlayer;
+        Player.m_localPlayer = null;
+        Play.Lines($"world {Play.World}", "wait 3");
+        player.SetLocalPlayer();
         Assert.Equal(new[] { 20f, 0f }, TombTrackerManager.Current.Select(r => r.Position.z));
     }
 
@@ -82,6 +86,10 @@ public class GraveTests
         Minimap.PinData pin = Minimap.instance.m_pins.Single();
         Assert.Equal((Minimap.PinType.Death, 10f), (pin.m_type, pin.m_pos.x));
         Assert.Equal(TombTier.Colors[0], pin.m_iconElement.color);
+
+        // A newer grave at the same place whose pin is gone too gets a pin of its own.
+        Play.Lines("unpin", "wait 3", "move 10 0", "die", "unpin", "wait 14");
+        Assert.Equal(new[] { TombTier.Colors[1], TombTier.Colors[0] }, Minimap.instance.m_pins.Select(p => p.m_iconElement.color));
     }
 
     [Fact]
