@@ -70,17 +70,17 @@ namespace FindTomb
         }
 
         public static int IndexOf(ZDOID zdoId)
-{
-    EnsureLoadedForCurrentWorld();
-    for (int i = 0; i < _records.Count; i++)
-    {
-        if (_records[i].ZdoId == zdoId)
         {
-            return i;
+            EnsureLoadedForCurrentWorld();
+            for (int i = 0; i < _records.Count; i++)
+            {
+                if (_records[i].ZdoId == zdoId)
+                {
+                    return i;
+                }
+            }
+            return -1;
         }
-    }
-    return -1;
-}
 
         private static void EnsureLoadedForCurrentWorld()
         {
