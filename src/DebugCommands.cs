@@ -1,5 +1,3 @@
-using BepInEx.Logging;
-using HarmonyLib;
 using UnityEngine;
 
 namespace FindTomb
