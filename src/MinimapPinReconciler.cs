@@ -32,7 +32,7 @@ namespace FindTomb
         /// <summary>
         /// 핀 번호 라벨의 폰트 크기.
         /// </summary>
-        private const float NumberLabelFontSize = 22f;
+        private const int NumberLabelFontSize = 22;
 
         private static readonly Dictionary<ZDOID, Minimap.PinData> _linked = new Dictionary<ZDOID, Minimap.PinData>();
         private static readonly Dictionary<ZDOID, float> _unlinkedSince = new Dictionary<ZDOID, float>();
@@ -203,7 +203,7 @@ namespace FindTomb
                 return _numberLabelFont;
             // Prefers an OS Arial, falling back to the built-in Arial resource if that fails; the
             // font is then cached.
-            _numberLabelFont = Font.CreateDynamicFontFromOSFont("Arial", (int)NumberLabelFontSize);
+            _numberLabelFont = Font.CreateDynamicFontFromOSFont("Arial", NumberLabelFontSize);
             if (_numberLabelFont == null)
                 _numberLabelFont = Resources.GetBuiltinResource<Font>("Arial.ttf");
             return _numberLabelFont;
@@ -225,7 +225,7 @@ namespace FindTomb
 
             var text = go.GetComponent<Text>();
             text.font = GetNumberLabelFont();
-            text.fontSize = (int)NumberLabelFontSize;
+            text.fontSize = NumberLabelFontSize;
             text.fontStyle = FontStyle.Bold;
             text.color = Color.white;
             text.alignment = TextAnchor.MiddleCenter;
